@@ -27,7 +27,7 @@ public sealed class EveDealerContext : IDisposable
         // Tokens and Sde must be assigned before Build, which reads both. They are created once
         // and shared by every server.
         Tokens = new TokenStore();
-        Sde = new SdeRepository();
+        Sde = new SdeRepository(settings.SdeBaseUrl);
         Profile = EsiServerProfile.Get(settings.ServerId);
         var build = Build(Profile);
         Esi = build.Esi;

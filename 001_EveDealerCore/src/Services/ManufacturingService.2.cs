@@ -379,7 +379,7 @@ public sealed class ManufacturingService
 
         // Over-fetches 4× because the product filter can drop candidates; fewer than limit may
         // still be returned.
-        return _catalog.Search(query, limit * 4, buildableOnly: true)
+        return _catalog.Search(query, limit * 4, publishedOnly: true)
             .Where(r => data.BlueprintByProduct.ContainsKey(r.TypeId))
             .Take(limit)
             .ToList();

@@ -1,7 +1,6 @@
 using EveDealer.Core.Config;
 using EveDealer.Core.Esi;
 using EveDealer.Core.Sde;
-using EveDealer.Core.Storage;
 
 namespace EveDealer.Core.Services;
 

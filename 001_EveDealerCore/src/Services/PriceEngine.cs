@@ -1,10 +1,8 @@
 using System.Text.Json.Serialization;
 using EveDealer.Core.Esi;
 using EveDealer.Core.Esi.Models;
-using EveDealer.Core.Market;
 using EveDealer.Core.Sde;
 using EveDealer.Core.Util;
-using EveDealer.Core.Zkb;
 
 namespace EveDealer.Core.Services;
 

@@ -91,7 +91,7 @@ public sealed class TradeRouteService
         if (request.MaxUnitVolume > 0) pool = pool.Where(t => t.ShippingVolume <= request.MaxUnitVolume || t.ShippingVolume <= 0);
 
         // 取战前参考均价（无均价的物品扫描中会被跳过），作为挑候选的代理（本身仍要过 MinProfitPercent / 实时订单簿）。
-        var refPrices = await _market.GetReferencePricesAsync(probeOnMiss: false, ct).ConfigureAwait(false);
+        var refPrices = await _market.GetReferencePricesAsync(force: false, ct).ConfigureAwait(false);
         // Items with no reference price, or a zero one, leave the pool. The ascending order is
         // what both strategies below rely on.
         var poolWithAvg = pool.Select(t => (Type: t, Avg: refPrices.TryGetValue(t.TypeId, out var p) ? p.AveragePrice ?? 0 : 0))
