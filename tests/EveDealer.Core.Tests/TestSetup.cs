@@ -14,5 +14,9 @@ internal static class TestSetup
     {
         Directory.CreateDirectory(DataRoot);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataRoot);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(DataRoot, recursive: true); } catch (IOException) { }
+        };
     }
 }

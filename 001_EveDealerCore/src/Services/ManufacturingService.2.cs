@@ -264,8 +264,9 @@ public sealed class ManufacturingService
     }
 
     /// <summary>
-    /// Types already in the set are not descended again, which also stops cycles; the type cap can
-    /// stop partway through a material list.
+    /// Types already in the set are not descended again, which also stops cycles; the top-level
+    /// materials, which the caller adds first, are still descended. The type cap can stop partway
+    /// through a material list.
     /// </summary>
     private static void CollectRecursive(SdeData data, SdeActivity activity, int depth, int maxDepth, HashSet<int> sink, int maxTypes)
     {
@@ -281,7 +282,7 @@ public sealed class ManufacturingService
                 return;
             }
 
-            if (!sink.Add(mat.TypeId))
+            if (!sink.Add(mat.TypeId) && depth > 1)
             {
                 continue; // 共享中间件只计一次
             }
