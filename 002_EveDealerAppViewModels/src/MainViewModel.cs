@@ -130,7 +130,7 @@ public sealed class MainViewModel : ObservableObject
 
             if (value != null)
             {
-                _context.Sso.Activate(value);
+                _context.Sso.Activate(value, persist: false);
             }
 
             UpdateTitle();
@@ -331,7 +331,7 @@ public sealed class MainViewModel : ObservableObject
             });
             // Existing data is overwritten only when nothing usable is loaded yet. forceDownload
             // is true from the button and false on first start.
-            await _context.Sde.EnsureAsync(progress, overwrite: !_context.Sde.IsReady, forceDownload: forceDownload, _initCts.Token).ConfigureAwait(true);
+            await _context.Sde.EnsureAsync(progress, forceRebuild: !_context.Sde.IsReady, forceDownload: forceDownload, _initCts.Token).ConfigureAwait(true);
             // The catalog search index is built from the old data, so it has to be rebuilt after
             // new data arrives.
             _context.Catalog.InvalidateIndex();

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using EveDealer.App.Infrastructure;
+using EveDealer.Core;
 using EveDealer.Core.Config;
 using EveDealer.Core.Services;
 using EveDealer.Core.Util;
@@ -51,6 +52,18 @@ public sealed class ManufacturingViewModel : ModuleViewModel
 	private double _facilityTax;
 	private string _summary = string.Empty;
 	private ManufacturingResult? _result;
+
+	public ManufacturingViewModel(EveDealerContext context) : base(context, "制造业", "蓝图制造成本与利润分析")
+	{
+		_mePercent = 10;
+		_tePercent = 20;
+		_runs = 1;
+		_recursive = context.Settings.ManufacturingRecursive;
+		_recursiveDepth = context.Settings.ManufacturingRecursiveDepth;
+		_system = SystemOption.All.FirstOrDefault(s => s.SystemId == context.Settings.ManufacturingSystemId) ?? SystemOption.All[0];
+		AnalyzeCommand = new AsyncRelayCommand(AnalyzeAsync, CanAnalyze);
+		AddToValuationCommand = new RelayCommand(AddToValuation, CanAddToValuation);
+	}
 
 	public ObservableCollection<TypeSearchResult> SearchResults { get; } = [];
 	public ObservableCollection<MaterialRow> MaterialRows { get; } = [];
@@ -217,7 +230,7 @@ public sealed class ManufacturingViewModel : ModuleViewModel
 
 		// 找不到可制造物品时，退而给出全部物品供查看蓝图（无蓝图会在分析时提示）。
 		if (SearchResults.Count == 0)
-			foreach (var item in Context.Catalog.Search(SearchText, 20, onlyMarketIndustry: true))
+			foreach (var item in Context.Catalog.Search(SearchText, 20, publishedOnly: true))
 				SearchResults.Add(item);
 	}
 

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using EveDealer.App.Infrastructure;
+using EveDealer.Core;
 using EveDealer.Core.Config;
 using EveDealer.Core.Services;
 using EveDealer.Core.Util;
@@ -33,6 +34,11 @@ public sealed class PlanetaryViewModel : ModuleViewModel
 	private string _tierFilter = "全部";
 	private string _summary = string.Empty;
 	private readonly List<PiRow> _all = new();
+
+	public PlanetaryViewModel(EveDealerContext context) : base(context, "行星工业", "行星工业配方成本与每小时收益")
+	{
+		AnalyzeCommand = new AsyncRelayCommand(AnalyzeAsync);
+	}
 
 	public ObservableCollection<PiRow> Rows { get; } = new();
 	public ObservableCollection<string> TierFilters { get; } = new() { "全部", "P0", "P1", "P2", "P3", "P4" };

@@ -207,7 +207,7 @@ public sealed class QueryViewModel : ModuleViewModel
         {
             IsSearching = true;
             // The search is capped at 80 results, and unpublished items are excluded.
-            var results = Context.Catalog.Search(SearchText, 80, excludeNotPublished: true);
+            var results = Context.Catalog.Search(SearchText, 80, publishedOnly: true);
             foreach (var r in results) SearchResults.Add(r);
             if (results.Count == 0)
                 Summary = $"没有找到匹配「{SearchText}」的物品。";

@@ -1,4 +1,5 @@
 using EveDealer.App.Infrastructure;
+using EveDealer.Core;
 using EveDealer.Core.Config;
 using EveDealer.Core.Esi;
 using EveDealer.Core.Util;
@@ -17,6 +18,21 @@ public sealed class SettingsViewModel : ModuleViewModel
     private string _nameStatus = "-";
     private string _cacheStatus = "-";
     private string _serverStatus = "-";
+
+    public SettingsViewModel(EveDealerContext context) : base(context, "设置", "市场参数、服务器、静态数据与缓存")
+    {
+        Servers = new ObservableCollection<EsiServerProfile>(EsiServerProfile.All);
+        _selectedServerId = context.Profile.Id;
+        SaveCommand = new RelayCommand(SaveSettings);
+        SyncNamesCommand = new AsyncRelayCommand(SyncNamesAsync);
+        RebuildSdeCommand = new AsyncRelayCommand(() => RebuildSdeAsync(true));
+        LoadSdeCommand = new AsyncRelayCommand(() => RebuildSdeAsync(false));
+        ClearSdeCommand = new RelayCommand(ClearSdeData);
+        ClearCacheCommand = new RelayCommand(ClearEsiCache);
+        OpenDataFolderCommand = new RelayCommand(OpenDataFolder);
+        CheckUpdateCommand = new AsyncRelayCommand(CheckUpdateAsync);
+        ResetDefaultsCommand = new RelayCommand(ResetToDefaults);
+    }
 
     /// <summary>
     /// Options for the server picker. SelectedServer falls back to the first entry when the stored
@@ -267,7 +283,7 @@ public sealed class SettingsViewModel : ModuleViewModel
         }
     }
 
-    public IReadOnlyList<PriceBasis> PriceBases { get; } = [PriceBasis.Ask, PriceBasis.Bid, PriceBasis.Median];
+    public IReadOnlyList<PriceBasis> PriceBases { get; } = [PriceBasis.Sell, PriceBasis.Buy, PriceBasis.Average];
 
     public int ManufacturingSystemId
     {
@@ -313,6 +329,22 @@ public sealed class SettingsViewModel : ModuleViewModel
 
             Settings.LanguageOverride = value.Trim();
             OnPropertyChanged(nameof(LanguageOverride));
+        }
+    }
+
+    /// <summary>SDE 镜像地址（以 / 结尾），下次启动生效。</summary>
+    public string SdeBaseUrl
+    {
+        get => Settings.SdeBaseUrl;
+        set
+        {
+            if (Settings.SdeBaseUrl == value)
+            {
+                return;
+            }
+
+            Settings.SdeBaseUrl = value.Trim();
+            OnPropertyChanged(nameof(SdeBaseUrl));
         }
     }
 
@@ -458,6 +490,7 @@ public sealed class SettingsViewModel : ModuleViewModel
         Settings.ManufacturingSystemId = fresh.ManufacturingSystemId;
         Settings.CallbackPort = fresh.CallbackPort;
         Settings.LanguageOverride = string.Empty;
+        Settings.SdeBaseUrl = fresh.SdeBaseUrl;
         // Saved immediately, unlike ordinary edits.
         Settings.Save();
 
@@ -468,7 +501,7 @@ public sealed class SettingsViewModel : ModuleViewModel
             nameof(SalesTaxPercent), nameof(BrokerFeePercent), nameof(RefiningYieldPercent),
             nameof(RefiningStationTaxPercent), nameof(CostPriceBasis), nameof(RevenuePriceBasis),
             nameof(TradeScanCandidateLimit), nameof(ManufacturingSystemId), nameof(CallbackPort),
-            nameof(LanguageOverride), nameof(CallbackUrl)
+            nameof(LanguageOverride), nameof(CallbackUrl), nameof(SdeBaseUrl)
         })
         {
             OnPropertyChanged(prop);

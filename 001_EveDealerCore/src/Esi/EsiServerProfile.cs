@@ -1,5 +1,3 @@
-using EveDealer.Core.Services;
-
 namespace EveDealer.Core.Esi;
 
 /// <summary>

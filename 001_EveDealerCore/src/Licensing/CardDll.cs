@@ -69,9 +69,10 @@ public static class CardDll
     private delegate int LoginFunction([MarshalAs(UnmanagedType.LPStr)] string card);
 
     /// <summary>检测程序目录下的厂商 DLL，从 PE 头的 Machine 字段读出架构。</summary>
-    public static CardDllInfo Detect()
+    public static CardDllInfo Detect() => Detect(Path.Combine(AppContext.BaseDirectory, FileName));
+
+    internal static CardDllInfo Detect(string path)
     {
-        var path = Path.Combine(AppContext.BaseDirectory, FileName);
         if (!File.Exists(path)) return new CardDllInfo(path, CardDllArchitecture.Unknown, false);
         return new CardDllInfo(path, ReadArchitecture(path), true);
     }
