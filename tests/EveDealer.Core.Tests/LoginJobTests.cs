@@ -17,9 +17,20 @@ public class LoginJobTests(StubFixture stub)
         Assert.True(context.IsLoggedIn);
         Assert.Contains(context.Characters, c => c.CharacterId == token.CharacterId);
 
-        // 新开的上下文从令牌库恢复登录。
+        // 新开的上下文从令牌库恢复登录；同一服务器可以存多个角色并切换。
+        var second = new CharacterToken
+        {
+            ServerId = "tranquility", CharacterId = 2112000002, CharacterName = "Second Pilot", RefreshToken = "r2",
+            AccessTokenExpiresUtc = DateTimeOffset.UtcNow.AddMinutes(20),
+        };
+        context.Tokens.Upsert(second);
         using (var restarted = new EveDealerContext(stub.Settings()))
-            Assert.Equal("Stub Pilot", restarted.CurrentCharacter?.CharacterName);
+        {
+            Assert.Equal(2, restarted.Characters.Count);
+            Assert.Equal("Second Pilot", restarted.Sso.ActivateStored(second.CharacterId)?.CharacterName);
+            Assert.Equal("Stub Pilot", restarted.Sso.ActivateStored(token.CharacterId)?.CharacterName);
+        }
+        context.Tokens.Remove("tranquility", second.CharacterId);
 
         context.Sso.Revoke(token);
         Assert.False(context.IsLoggedIn);
