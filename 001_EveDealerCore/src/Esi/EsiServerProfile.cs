@@ -44,6 +44,16 @@ public sealed class EsiServerProfile
         var cnSso = string.IsNullOrWhiteSpace(ssoOverride) ? "https://login.evepc.163.com" : ssoOverride;
         var tqEsi = string.IsNullOrWhiteSpace(esiOverride) ? "https://esi.evetech.net/latest" : esiOverride;
         var cnEsi = string.IsNullOrWhiteSpace(esiOverride) ? "https://esi.evepc.163.com/latest" : esiOverride;
+        // 两个网易服务器共用 ESI 与 SSO 端点，只是数据源不同。
+        EsiServerProfile NetEase(string id, string displayName, string datasource) => new()
+        {
+            Id = id, DisplayName = displayName, EsiBase = cnEsi, Datasource = datasource,
+            AuthorizeEndpoint = cnSso + "/v2/oauth/authorize", TokenEndpoint = cnSso + "/v2/oauth/token",
+            RegisterUrl = "https://developers.evepc.163.com/",
+            RegisterHint = "回调地址填设置页显示的回调地址，权限勾选所需的 ESI scope",
+            DefaultLanguage = "zh", RequiresNeteaseAuthParams = true, TradeHubs = Hubs,
+        };
+
         return
         [
             new EsiServerProfile
@@ -54,22 +64,8 @@ public sealed class EsiServerProfile
                 RegisterHint = "Callback URL 填设置页显示的回调地址，权限勾选所需的 ESI scope",
                 DefaultLanguage = "en", TradeHubs = Hubs,
             },
-            new EsiServerProfile
-            {
-                Id = "serenity", DisplayName = "Serenity（国服·宁静）", EsiBase = cnEsi, Datasource = "serenity",
-                AuthorizeEndpoint = cnSso + "/v2/oauth/authorize", TokenEndpoint = cnSso + "/v2/oauth/token",
-                RegisterUrl = "https://developers.evepc.163.com/",
-                RegisterHint = "回调地址填设置页显示的回调地址，权限勾选所需的 ESI scope",
-                DefaultLanguage = "zh", RequiresNeteaseAuthParams = true, TradeHubs = Hubs,
-            },
-            new EsiServerProfile
-            {
-                Id = "dawn", DisplayName = "Dawn（国服·晨曦）", EsiBase = cnEsi, Datasource = "infinity",
-                AuthorizeEndpoint = cnSso + "/v2/oauth/authorize", TokenEndpoint = cnSso + "/v2/oauth/token",
-                RegisterUrl = "https://developers.evepc.163.com/",
-                RegisterHint = "回调地址填设置页显示的回调地址，权限勾选所需的 ESI scope",
-                DefaultLanguage = "zh", RequiresNeteaseAuthParams = true, TradeHubs = Hubs,
-            },
+            NetEase("serenity", "Serenity（国服·宁静）", "serenity"),
+            NetEase("dawn", "Dawn（国服·晨曦）", "infinity"),
         ];
     }
 }
