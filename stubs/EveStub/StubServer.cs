@@ -46,7 +46,6 @@ internal static class ErrorBudget
                     if (minute != _window) (_window, _errors) = (minute, 0);
                     if (ctx.Response.StatusCode >= 400) _errors++;
                     ctx.Response.Headers["X-ESI-Error-Limit-Remain"] = Math.Max(0, 100 - _errors).ToString();
-                    ctx.Response.Headers["X-ESI-Error-Limit-Reset"] = (60 - DateTimeOffset.UtcNow.ToUnixTimeSeconds() % 60).ToString();
                 }
                 return Task.CompletedTask;
             });
