@@ -101,6 +101,8 @@ public sealed class SdeNpcCorporation
     public string Name = string.Empty;
     public string Ticker = string.Empty;
     public int FactionId;
+
+    public override string ToString() => $"{Name}（{CorporationId}）";
 }
 
 /// <summary>
