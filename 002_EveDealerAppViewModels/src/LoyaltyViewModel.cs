@@ -60,7 +60,7 @@ public sealed class LoyaltyViewModel : ModuleViewModel
         }
     }
 
-    public string SelectedCorporationName => _selectedCorporation is null ? "未选择公司" : $"{_selectedCorporation.Name}（{_selectedCorporation.CorporationId}）";
+    public string SelectedCorporationName => _selectedCorporation?.ToString() ?? "未选择公司";
 
     public bool OnlyProfitable
     {
