@@ -151,6 +151,8 @@ public sealed class EveDealerContext : IDisposable
             Settings.Save();
 
             var b = Build(next);
+            // The old server's client is released here; Dispose releases only the current one.
+            Esi.Dispose();
             Esi = b.Esi;
             Sso = b.Sso;
             Market = b.Market;

@@ -11,9 +11,10 @@ public class CharacterJobTests(StubFixture stub)
 
         var summary = await context.Assets.SummarizeAsync(context.Profile.TradeHubs[0]);
 
-        Assert.Equal((5, 4, 603_500d), (summary.AssetCount, summary.DistinctTypes, summary.TotalValue));
+        Assert.Equal((6, 5, 603_500d), (summary.AssetCount, summary.DistinctTypes, summary.TotalValue));   // 蓝图拷贝不按原件参考价估值
         var jita = summary.Locations[0];
-        Assert.Equal((60003760L, 567_500d, 3), (jita.LocationId, jita.TotalValue, jita.LineCount));   // 货舱里的三钛合金归到空间站
+        Assert.Equal((60003760L, 567_500d, 4), (jita.LocationId, jita.TotalValue, jita.LineCount));   // 货舱里的三钛合金归到空间站
+        Assert.Equal("Jita IV - Moon 4 - Caldari Navy Assembly Plant", jita.LocationName);   // 集装箱与建筑 ID 不拖垮批量解析
         Assert.Equal(22_500, jita.Items.Single(i => i.LocationFlag == "Cargo").TotalValue);
         Assert.Equal("Perimeter - Stub Keepstar", summary.Locations.Single(l => l.LocationId == 1035466617946).LocationName);
 

@@ -87,6 +87,8 @@ public class MarketJobTests(StubFixture stub)
         Assert.Equal(650, result.JobCost, 6);
         Assert.Equal(477_500, result.ProductRevenue, 6);
         Assert.Equal(4800, result.JobSeconds);
+        var shallow = await context.Manufacturing.AnalyzeAsync(new ManufacturingRequest { Hub = context.Profile.TradeHubs[0], TypeId = 587, RecursiveDepth = 1 });
+        Assert.Equal(1773.225, shallow!.Materials.Single(m => m.TypeId == 11476).EffectiveCost, 6);   // 最深一层也取到报价
         Assert.Null(await context.Manufacturing.AnalyzeAsync(new ManufacturingRequest { Hub = context.Profile.TradeHubs[0], TypeId = 34 }));
     }
 

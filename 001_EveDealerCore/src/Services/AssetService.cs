@@ -188,7 +188,8 @@ public sealed class AssetService
             {
                 var a = x.Asset;
                 var type = _sde.Data?.GetType(a.TypeId);
-                double unit = unitPrices.GetValueOrDefault(a.TypeId, 0d);
+                // 蓝图拷贝没有市场价，不能按原件的参考价估值。
+                double unit = a.IsBlueprintCopy == true ? 0d : unitPrices.GetValueOrDefault(a.TypeId, 0d);
                 int qty = Math.Max(1, a.Quantity);
 
                 lines.Add(new AssetLine(
@@ -282,16 +283,25 @@ public sealed class AssetService
     private async Task<Dictionary<long, string>> ResolveLocationNamesAsync(IReadOnlyList<EsiCharacterAsset> assets, CancellationToken ct)
     {
         var result = new Dictionary<long, string>();
-        // Non-positive ids are dropped before any request is made.
+        // Non-positive ids are dropped before any request is made, and so are the ids of other
+        // assets (containers, ships), which get the container label.
+        var itemIds = assets.Select(a => a.ItemId).ToHashSet();
         var wanted = assets
+            .Select(a => a.LocationId)
+            .Where(id => id > 0 && !itemIds.Contains(id))
+            .Distinct()
+            .ToList();
+
+        // Only station and solar-system ids go to the bulk endpoint, which rejects a whole chunk
+        // over one structure id. Ids are posted at most 1,000 per request. A failed chunk is logged
+        // and skipped, so its ids fall through to the per-structure lookups below.
+        var bulk = assets
+            .Where(a => a.LocationType is "station" or "solar_system")
             .Select(a => a.LocationId)
             .Where(id => id > 0)
             .Distinct()
             .ToList();
-
-        // Ids are posted at most 1,000 per request. A failed chunk is logged and skipped, so its
-        // ids fall through to the per-structure lookups below.
-        foreach (var chunk in Chunk(wanted, 1000))
+        foreach (var chunk in Chunk(bulk, 1000))
         {
             ct.ThrowIfCancellationRequested();
             try
@@ -313,8 +323,7 @@ public sealed class AssetService
         }
 
         var missing = wanted.Where(id => !result.ContainsKey(id)).ToList();
-        // At most 60 single lookups; container ids that the bulk call did not name also use up
-        // this budget, and anything left over gets the fallback label.
+        // At most 60 single lookups; anything left over gets the fallback label.
         foreach (var id in missing.Take(60))
         {
             ct.ThrowIfCancellationRequested();

@@ -296,12 +296,14 @@ public sealed class LoyaltyService
 
         var holdings = new List<LpHolding>(points.Count);
         var index = 0;
+        // The progress total counts only the balances that are analysed.
+        var total = points.Count(p => p.LpAmount > 0);
         // Zero balances are skipped, and the largest balances are analysed first.
         foreach (var p in points.Where(p => p.LpAmount > 0).OrderByDescending(p => p.LpAmount))
         {
             ct.ThrowIfCancellationRequested();
             var name = CorporationName(p.CorporationId);
-            progress?.Report((index, points.Count, name));
+            progress?.Report((index, total, name));
 
             // This stays 0 when the analysis fails or no offer is profitable, but the holding is
             // still listed.
@@ -321,7 +323,7 @@ public sealed class LoyaltyService
             // For example, 100,000 LP × 1,500 ISK/LP gives a potential value of 150,000,000.
             holdings.Add(new LpHolding(p.CorporationId, name, p.LpAmount, bestIskPerLp, bestIskPerLp * p.LpAmount));
             index++;
-            progress?.Report((index, points.Count, name));
+            progress?.Report((index, total, name));
         }
 
         return holdings.OrderByDescending(h => h.PotentialValue).ToList();

@@ -136,8 +136,9 @@ public sealed class ManufacturingService
         if (request.Recursive && request.RecursiveDepth > 0)
         {
             // Prefetch stops at MaxDistinctMaterials, so deeper types may get no snapshot and
-            // price from MarketSnapshot.Empty.
-            CollectRecursive(data, activity, 1, request.RecursiveDepth, typeSet, request.MaxDistinctMaterials);
+            // price from MarketSnapshot.Empty. Collection counts the top-level materials as depth 1,
+            // one more than BuildNode does, so its limit is one deeper as well.
+            CollectRecursive(data, activity, 1, request.RecursiveDepth + 1, typeSet, request.MaxDistinctMaterials);
         }
 
         progress?.Report((0, typeSet.Count));

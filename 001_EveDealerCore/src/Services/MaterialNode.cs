@@ -42,10 +42,10 @@ public sealed class MaterialNode
     public double EffectiveCost => (Expanded && BuildCost > 0) ? Math.Min(MarketCost, BuildCost) : MarketCost;
 
     /// <summary>
-    /// When build and market cost are equal, the market is reported. An unexpanded node always
-    /// reports the market, whatever its BuildCost.
+    /// When build and market cost are equal, the market is reported. An unexpanded node, or one
+    /// whose BuildCost is 0, always reports the market, matching EffectiveCost.
     /// </summary>
-    public string BestSource => Expanded ? (BuildCost < MarketCost ? "自制" : "市场") : "市场";
+    public string BestSource => Expanded && BuildCost > 0 ? (BuildCost < MarketCost ? "自制" : "市场") : "市场";
 
     /// <summary>该节点在树中的深度（0 为最终产品）。</summary>
     public int Depth { get; set; }

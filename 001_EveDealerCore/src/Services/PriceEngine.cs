@@ -116,6 +116,8 @@ public sealed class TypeCatalog
         // Throwing here leaves the previous names and cache file untouched when every batch
         // failed.
         if (names.Count == 0) throw new InvalidOperationException("ESI 未能解析出任何物品名称，请稍后重试。");
+        // IDs of failed batches keep the names from the previous sync.
+        foreach (var (id, old) in _localized) names.TryAdd(id, old);
 
         // Swap in the new names before invalidating, so the rebuilt index picks up the new display
         // names. Both indexes get their display names from `NameOf` at build time and would
@@ -268,13 +270,13 @@ public sealed class TypeCatalog
     private CatalogEntry[] EnsureEnglishIndex(SdeData data)
     {
         if (_englishIndex != null) return _englishIndex;
-        var byName = EnsureIndex(data);
         lock (_gate)
         {
             if (_englishIndex != null) return _englishIndex;
             // Only entries whose English name differs from the display name go here. The others
-            // are already reachable through the display index.
-            var list = byName.Where(e => e.HasDistinctEnglish).ToList();
+            // are already reachable through the display index, which is read under the same lock
+            // so an invalidation cannot slip in between.
+            var list = EnsureIndex(data).Where(e => e.HasDistinctEnglish).ToList();
             list.Sort((a, b) => string.Compare(a.EnglishName, b.EnglishName, StringComparison.OrdinalIgnoreCase));
             _englishIndex = list.ToArray();
             return _englishIndex;

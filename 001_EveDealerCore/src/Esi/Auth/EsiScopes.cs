@@ -21,8 +21,8 @@ public static class EsiScopes
     public const string StructuresRead = "esi-universe.read_structures.v1";
     public const string SearchStructures = "esi-search.search_structures.v1";
     public const string CharacterStandings = "esi-characters.read_standings.v1";
-    public const string CorporationAssets = "esi-corporations.read_assets.v1";
-    public const string CorporationOrders = "esi-corporations.read_orders.v1";
+    public const string CorporationAssets = "esi-assets.read_corporation_assets.v1";
+    public const string CorporationOrders = "esi-markets.read_corporation_orders.v1";
     public const string CorporationBlueprints = "esi-corporations.read_blueprints.v1";
     public const string CorporationIndustryJobs = "esi-industry.read_corporation_jobs.v1";
     public const string StructureMarkets = "esi-markets.structure_markets.v1";
