@@ -97,6 +97,7 @@ public sealed class AssetsViewModel : ModuleViewModel
             Orders.Clear();
             Summary = "需要角色登录才能读取资产。请到「设置」页完成 EVE SSO 授权。";
             HasResult = false;
+            ClearTotals();
         }
     }
 
@@ -109,6 +110,21 @@ public sealed class AssetsViewModel : ModuleViewModel
         Orders.Clear();
         Summary = string.Empty;
         HasResult = false;
+        ClearTotals();
+    }
+
+    /// <summary>
+    /// Drops the selection, totals, wallet and orders text that belong to the cleared results.
+    /// </summary>
+    private void ClearTotals()
+    {
+        SelectedLocation = null;
+        _totalValue = _totalVolume = 0;
+        _totalQuantity = _distinctTypes = 0;
+        _fetchedAt = "—";
+        foreach (var p in new[] { nameof(TotalValueText), nameof(TotalVolumeText), nameof(TotalQuantityText), nameof(DistinctTypesText), nameof(FetchedAtText) }) OnPropertyChanged(p);
+        WalletText = "—";
+        OrdersText = "—";
     }
 
     private async System.Threading.Tasks.Task LoadAsync()

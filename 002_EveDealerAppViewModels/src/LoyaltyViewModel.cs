@@ -163,8 +163,8 @@ public sealed class LoyaltyViewModel : ModuleViewModel
     {
         Offers.Clear();
         var source = OnlyProfitable ? _allOffers.Where(o => o.IsProfitable) : _allOffers;
-        // Sorted best first. ScanSuggestedAsync relies on this when it reports Offers[0] as the
-        // top ISK/LP.
+        // Sorted best first. ScanSuggestedAsync relies on this when it reports the first profitable
+        // row as the top ISK/LP.
         foreach (var offer in source.OrderByDescending(o => o.IskPerLp))
         {
             Offers.Add(offer);
@@ -259,8 +259,11 @@ public sealed class LoyaltyViewModel : ModuleViewModel
             }
 
             ApplyOfferFilter();
+            // Counted from every row, so turning the only-profitable filter off does not report
+            // losing offers as profitable.
+            var best = Offers.FirstOrDefault(o => o.IsProfitable);
             Summary = $"批量扫描了 {corporations.Count} 家公司，得到 {_allOffers.Count} 条兑换方案。"
-                + (Offers.Count > 0 ? $" 其中 {Offers.Count} 条有利可图，最优 {Offers[0].IskPerLp:0.##} ISK/LP。" : " 当前没有有利可图的方案。");
+                + (best is not null ? $" 其中 {_allOffers.Count(o => o.IsProfitable)} 条有利可图，最优 {best.IskPerLp:0.##} ISK/LP。" : " 当前没有有利可图的方案。");
             // Here HasResult follows the filtered Offers list, not _allOffers.
             HasResult = Offers.Count > 0;
             Status = $"完成（{_allOffers.Count} 条方案）";

@@ -343,6 +343,8 @@ public sealed class MainViewModel : ObservableObject
             if (_context.Profile.DefaultLanguage.StartsWith("zh", StringComparison.OrdinalIgnoreCase)
                 && !_context.Catalog.HasLocalizedNames)
             {
+                // The load itself is done; the names sync sets IsInitializing again for its own run.
+                IsInitializing = false;
                 await SyncNamesInternalAsync().ConfigureAwait(true);
             }
 
@@ -464,6 +466,7 @@ public sealed class MainViewModel : ObservableObject
         // CompleteManualLoginCommand can run only while it is non-null.
         _pendingSession = _context.Sso.Begin(EsiScopes.Default);
         CompleteManualLoginCommand.RaiseCanExecuteChanged();
+        var timedOut = false;
         try
         {
             StatusMessage = "正在打开浏览器进行授权…";
@@ -477,6 +480,7 @@ public sealed class MainViewModel : ObservableObject
         }
         catch (TimeoutException)
         {
+            timedOut = true;
             StatusMessage = "等待授权超时。可以重新登录，或把浏览器地址栏里的完整回调 URL 粘贴到下方手动完成。";
             EveLog.Warn(StatusMessage);
         }
@@ -493,9 +497,9 @@ public sealed class MainViewModel : ObservableObject
         {
             IsBusy = false;
             BusyText = string.Empty;
-            // The session lives only while this method awaits, so manual completion is possible
-            // only during that window.
-            _pendingSession = null;
+            // After a timeout the session stays, so the pasted redirect URL can still complete it;
+            // otherwise it lives only while this method awaits.
+            if (!timedOut) _pendingSession = null;
             CompleteManualLoginCommand.RaiseCanExecuteChanged();
         }
     }
@@ -520,9 +524,11 @@ public sealed class MainViewModel : ObservableObject
             var token = await _context.Sso.LoginWithPastedUrlAsync(ManualRedirectUrl.Trim(), _pendingSession).ConfigureAwait(true);
             OnLoginSucceeded(token);
             // Once the pasted URL succeeds, the browser wait is cancelled. LoginAsync then ends
-            // through its silent OperationCanceledException branch, and its finally clears IsBusy
-            // and the pending session.
+            // through its silent OperationCanceledException branch, and its finally clears IsBusy.
+            // The used session is dropped here, as LoginAsync keeps it after a timeout.
             _loginCts?.Cancel();
+            _pendingSession = null;
+            CompleteManualLoginCommand.RaiseCanExecuteChanged();
         }
         catch (Exception ex)
         {

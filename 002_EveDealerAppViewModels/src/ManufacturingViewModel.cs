@@ -215,6 +215,8 @@ public sealed class ManufacturingViewModel : ModuleViewModel
 		_result = null;
 		Summary = string.Empty;
 		HasResult = false;
+		RaiseResultProperties();
+		AddToValuationCommand.RaiseCanExecuteChanged();
 	}
 
 	// ---------------------------------------------------------------- 搜索
@@ -258,18 +260,20 @@ public sealed class ManufacturingViewModel : ModuleViewModel
 			SalesTaxPercent = Settings.SalesTaxPercent,
 			BrokerFeePercent = Settings.BrokerFeePercent,
 		};
-		await RunAsync($"正在计算 {_selected.Name} 的制造成本…", async ct =>
+		var selected = _selected;
+		await RunAsync($"正在计算 {selected.Name} 的制造成本…", async ct =>
 		{
 			var result = await Context.Manufacturing.AnalyzeAsync(request, CreateProgress("取价"), ct);
 			// A null result means there is no blueprint data. Rows and _result are cleared so
 			// figures from a previous product are not left on screen beside the new message.
 			if (result == null)
 			{
-				Summary = $"{_selected.Name} 没有可用的制造蓝图数据（可能是 T2/T3 发明产物或非制造物品）。";
+				Summary = $"{selected.Name} 没有可用的制造蓝图数据（可能是 T2/T3 发明产物或非制造物品）。";
 				MaterialRows.Clear();
 				_result = null;
 				HasResult = false;
 				RaiseResultProperties();
+				AddToValuationCommand.RaiseCanExecuteChanged();
 				return;
 			}
 			_result = result;

@@ -141,6 +141,9 @@ public sealed class QueryViewModel : ModuleViewModel
         private set => SetProperty(ref _summary, value);
     }
 
+    /// <summary>上一次追加到摘要末尾的日均成交句。</summary>
+    private string _historyNote = string.Empty;
+
     private string _historyAsOfText = string.Empty;
     public string HistoryAsOfText
     {
@@ -159,8 +162,12 @@ public sealed class QueryViewModel : ModuleViewModel
         // This assigns the field directly to bypass the setter, which would otherwise start a
         // quote request for the cleared item. The notifications are then raised by hand.
         _selectedResult = null;
+        _localizedPath = null;
         OnPropertyChanged(nameof(SelectedResult));
         OnPropertyChanged(nameof(HasSelection));
+        OnPropertyChanged(nameof(ItemTitle));
+        OnPropertyChanged(nameof(ItemSubTitle));
+        OnPropertyChanged(nameof(ItemDetails));
     }
 
     /// <summary>
@@ -211,6 +218,8 @@ public sealed class QueryViewModel : ModuleViewModel
             foreach (var r in results) SearchResults.Add(r);
             if (results.Count == 0)
                 Summary = $"没有找到匹配「{SearchText}」的物品。";
+            else if (Summary.StartsWith("没有找到匹配", StringComparison.Ordinal))
+                Summary = string.Empty;
         }
         catch (Exception ex)
         {
@@ -341,8 +350,12 @@ public sealed class QueryViewModel : ModuleViewModel
             // 300 give 200 per day. The cast truncates any fraction.
             var daily = HistoryRows.Average(h => h.Volume);
             int days = HistoryRows.Count;
-            // This appends to whatever Summary currently holds rather than replacing it.
-            Summary += $" 近 {days} 天日均成交 {Fmt.Int((long)daily)} 件。";
+            // This appends to whatever Summary currently holds, replacing the sentence that an
+            // earlier history load appended, so reloading does not repeat it.
+            if (_historyNote.Length > 0 && Summary.EndsWith(_historyNote, StringComparison.Ordinal))
+                Summary = Summary[..^_historyNote.Length];
+            _historyNote = $" 近 {days} 天日均成交 {Fmt.Int((long)daily)} 件。";
+            Summary += _historyNote;
         }
 
         if (HistoryRows.Count == 0)

@@ -628,9 +628,9 @@ public sealed class SettingsViewModel : ModuleViewModel
             }
             else
             {
-                // With a download at 12:00 UTC, a remote build up to 11:00 counts as current. A
-                // build at 11:30 or later is reported as newer.
-                var upToDate = remote.Value <= meta.DownloadedUtc.AddHours(-1);
+                // With a download at 12:00 UTC, a remote build up to 13:00 counts as current, which
+                // allows for clock differences. A build after 13:00 is reported as newer.
+                var upToDate = remote.Value <= meta.DownloadedUtc.AddHours(1);
                 Status = upToDate
                     ? $"本地静态数据已是最新（远程 {remote.Value.ToLocalTime():yyyy-MM-dd HH:mm}）。"
                     : $"镜像有较新的 SDE（远程 {remote.Value.ToLocalTime():yyyy-MM-dd HH:mm}），建议点「重新下载并重建」。";
