@@ -342,7 +342,7 @@ public static class SdeBuilder
         }
         catch (Exception ex)
         {
-            EveLog.Warn($"解析反应活动 ID 失败，使用默认值 {11}：{ex.Message}");
+            EveLog.Warn($"解析反应活动 ID 失败，使用默认值 11：{ex.Message}");
         }
         return 11;
     }

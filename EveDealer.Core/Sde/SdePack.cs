@@ -222,9 +222,9 @@ public static class SdePack
         d.Factions = ReadStringMap(r);
         d.ActivityNames = ReadStringMap(r);
 
-        int gc = r.ReadInt32();
-        d.GroupCategory = new Dictionary<int, int>(gc);
-        for (int i = 0; i < gc; i++)
+        int groupCategoryCount = r.ReadInt32();
+        d.GroupCategory = new Dictionary<int, int>(groupCategoryCount);
+        for (int i = 0; i < groupCategoryCount; i++)
         {
             int groupId = r.ReadInt32();
             // The indexer is used instead of Add, so a repeated key keeps the last value instead
@@ -232,9 +232,9 @@ public static class SdePack
             d.GroupCategory[groupId] = r.ReadInt32();
         }
 
-        int mgc = r.ReadInt32();
-        d.MarketGroups = new Dictionary<int, SdeMarketGroup>(mgc);
-        for (int i = 0; i < mgc; i++)
+        int marketGroupCount = r.ReadInt32();
+        d.MarketGroups = new Dictionary<int, SdeMarketGroup>(marketGroupCount);
+        for (int i = 0; i < marketGroupCount; i++)
         {
             // Object initializers run in the order written, so these reads must stay in
             // WriteData's field order.
@@ -251,9 +251,9 @@ public static class SdePack
             d.MarketGroups[mg.MarketGroupId] = mg;
         }
 
-        int tc = r.ReadInt32();
-        d.Types = new Dictionary<int, SdeType>(tc);
-        for (int i = 0; i < tc; i++)
+        int typeCount = r.ReadInt32();
+        d.Types = new Dictionary<int, SdeType>(typeCount);
+        for (int i = 0; i < typeCount; i++)
         {
             // Field order must match the loop over Types in WriteData exactly, including the five
             // doubles.
@@ -282,9 +282,9 @@ public static class SdePack
             d.Types[t.TypeId] = t;
         }
 
-        int bc = r.ReadInt32();
-        d.Blueprints = new Dictionary<int, SdeBlueprint>(bc);
-        for (int i = 0; i < bc; i++)
+        int blueprintCount = r.ReadInt32();
+        d.Blueprints = new Dictionary<int, SdeBlueprint>(blueprintCount);
+        for (int i = 0; i < blueprintCount; i++)
         {
             var bp = new SdeBlueprint
             {
@@ -307,25 +307,25 @@ public static class SdePack
             d.Blueprints[bp.BlueprintTypeId] = bp;
         }
 
-        int bpByProduct = r.ReadInt32();
-        d.BlueprintByProduct = new Dictionary<int, int>(bpByProduct);
-        for (int i = 0; i < bpByProduct; i++)
+        int productCount = r.ReadInt32();
+        d.BlueprintByProduct = new Dictionary<int, int>(productCount);
+        for (int i = 0; i < productCount; i++)
         {
             int product = r.ReadInt32();
             d.BlueprintByProduct[product] = r.ReadInt32();
         }
 
-        int tmc = r.ReadInt32();
-        d.TypeMaterials = new Dictionary<int, List<SdeMaterial>>(tmc);
-        for (int i = 0; i < tmc; i++)
+        int typeMaterialCount = r.ReadInt32();
+        d.TypeMaterials = new Dictionary<int, List<SdeMaterial>>(typeMaterialCount);
+        for (int i = 0; i < typeMaterialCount; i++)
         {
             int typeId = r.ReadInt32();
             d.TypeMaterials[typeId] = ReadMaterials(r);
         }
 
-        int sc = r.ReadInt32();
-        d.Schematics = new Dictionary<int, SdeSchematic>(sc);
-        for (int i = 0; i < sc; i++)
+        int schematicCount = r.ReadInt32();
+        d.Schematics = new Dictionary<int, SdeSchematic>(schematicCount);
+        for (int i = 0; i < schematicCount; i++)
         {
             var s = new SdeSchematic
             {
@@ -340,9 +340,9 @@ public static class SdePack
             d.Schematics[s.SchematicId] = s;
         }
 
-        int nc = r.ReadInt32();
-        d.NpcCorporations = new Dictionary<int, SdeNpcCorporation>(nc);
-        for (int i = 0; i < nc; i++)
+        int corporationCount = r.ReadInt32();
+        d.NpcCorporations = new Dictionary<int, SdeNpcCorporation>(corporationCount);
+        for (int i = 0; i < corporationCount; i++)
         {
             var c = new SdeNpcCorporation
             {

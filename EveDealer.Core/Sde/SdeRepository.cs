@@ -28,7 +28,7 @@ public sealed class SdeRepository
     /// </summary>
     public SdeRepository(string? baseUrl = null, string? sdeDir = null)
     {
-        BaseUrl = baseUrl ?? "https://www.fuzzwork.co.uk/dump/latest/mysql_tables/";
+        BaseUrl = baseUrl ?? SdeTables.DefaultBaseUrl;
         SdeDir = sdeDir ?? AppPaths.SdeDir;
         RawDir = Path.Combine(SdeDir, "raw");
         PackPath = Path.Combine(SdeDir, "sde.edpack");
@@ -330,7 +330,7 @@ public sealed class SdeRepository
 public sealed class SdeMeta
 {
     public DateTimeOffset DownloadedUtc { get; set; } = DateTimeOffset.UtcNow;
-    public string SourceUrl { get; set; } = "https://www.fuzzwork.co.uk/dump/latest/mysql_tables/";
+    public string SourceUrl { get; set; } = SdeTables.DefaultBaseUrl;
     public int TableCount { get; set; }
     public long TotalBytes { get; set; }
 }

@@ -325,7 +325,7 @@ public sealed class ManufacturingService
             return node;
         }
 
-        // 该中间件需要自制多少次：根据其蓝图人产出量反推。
+        // 该中间件需要自制多少次：根据其蓝图的产出量反推。
         long perRunOutput = Math.Max(1, childActivity.Products.FirstOrDefault(p => p.TypeId == typeId)?.Quantity ?? childActivity.Products[0].Quantity);
         // Rounded up, so 25 needed with 10 per run gives 3 runs and 5 spare units.
         int runs = (int)Math.Ceiling(quantity / (double)perRunOutput);
@@ -334,7 +334,6 @@ public sealed class ManufacturingService
         // expansion; siblings may expand the same intermediate separately.
         ancestors.Add(typeId);
         var children = new List<MaterialNode>();
-        double childMarketSum = 0d;
         double selfBuildCost = 0d;
         foreach (var m in childActivity.Materials)
         {
@@ -360,7 +359,7 @@ public sealed class ManufacturingService
             return node;
         }
 
-        childMarketSum = children.Sum(c => c.MarketCost);
+        double childMarketSum = children.Sum(c => c.MarketCost);
         double factor = costIndex + request.FacilityTaxPercent / 100d + request.SccSurchargePercent / 100d;
         node.Children = children;
         // The job fee is estimated from the children's market value times the same cost factor

@@ -85,7 +85,7 @@ public sealed class PlanetaryService
         {
             // Each root starts with an empty path set. The shared memo means each product is
             // resolved only once across all roots.
-            TierOf(typeId: typeId, data: data, producer: producer, memo: memo, visiting: []);
+            TierOf(typeId, data, producer, memo, []);
         }
 
         // The memo also holds every raw input that was visited, with tier 0.

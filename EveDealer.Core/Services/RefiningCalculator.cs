@@ -37,8 +37,8 @@ public static class RefiningCalculator
         int portionSize,
         double yieldPercent)
     {
-        var ports = Portions(inputQuantity, portionSize);
-        if (ports <= 0 || baseMaterials.Count == 0)
+        var portions = Portions(inputQuantity, portionSize);
+        if (portions <= 0 || baseMaterials.Count == 0)
         {
             return [];
         }
@@ -51,7 +51,7 @@ public static class RefiningCalculator
         {
             // Flooring happens per material after scaling. For example, 400 × 2 batches × 0.5
             // gives 400, while anything below one unit is dropped.
-            var produced = (long)Math.Floor(material.Quantity * ports * yield);
+            var produced = (long)Math.Floor(material.Quantity * portions * yield);
             if (produced > 0)
             {
                 results.Add(new SdeMaterial(material.TypeId, produced));

@@ -51,7 +51,7 @@ public sealed class TradeRouteService
     }
 
     /// <summary>
-    /// 选取待扫描的候选物品列表（按 <paramref name="request"/> 的物品来源策略直接挑选，#497 / #5/#6）：
+    /// 选取待扫描的候选物品列表（按 <paramref name="request"/> 的物品来源策略直接挑选）：
     /// <list type="bullet">
     ///   <item><b><see cref="CandidateStrategy.Explicit"/></b>：取 <see cref="TradeScanRequest.ExplicitTypeIds"/>（图谱物料，已自洽），不查参考均价、不按战前均价过滤；</item>
     ///   <item><b><see cref="CandidateStrategy.HighestPrice"/></b>：候选物品池（按目录分类 / 市场分组过滤，再按战前参考均价 >0、单件货量上限过滤）按参考均价<b>降序</b>取最贵的 N 个；</item>
@@ -62,7 +62,7 @@ public sealed class TradeRouteService
     /// </summary>
     public async Task<List<int>> SelectCandidatesAsync(TradeScanRequest request, CancellationToken ct = default)
     {
-        // 手动输入的 TypeID 列表是最高优先级（与分类筛选 / 候选策略互斥）。#497：像一般物料一样传送（图谱已自洽）。
+        // 手动输入的 TypeID 列表是最高优先级（与分类筛选 / 候选策略互斥），像一般物料一样传送（图谱已自洽）。
         if (request.Strategy == CandidateStrategy.Explicit || request.ExplicitTypeIds is { Count: > 0 })
         {
             // A non-empty explicit list wins even when another strategy is set. Non-positive IDs
@@ -75,7 +75,7 @@ public sealed class TradeRouteService
         var data = _sde.Data ?? throw new InvalidOperationException("静态数据尚未就绪。");
 
         // 候选池：已发布、可交易；可选按目录分类 / 市场分组过滤。
-        // 市场分组过滤（#402 多选）：「只在该市场分组及其所有子分组内」选物品，与物料图谱 / 配方生产深度无关。
+        // 市场分组过滤（可多选）：「只在该市场分组及其所有子分组内」选物品，与物料图谱 / 配方生产深度无关。
         var pool = data.Types.Values.Where(t => t.Published);
         if (request.CategoryFilter is { Count: > 0 })
             pool = pool.Where(t => request.CategoryFilter.Contains(t.CategoryId));
@@ -141,7 +141,7 @@ public sealed class TradeRouteService
         var candidates = await SelectCandidatesAsync(request, ct).ConfigureAwait(false);
         if (candidates.Count == 0) return Array.Empty<TradeOpportunity>();
 
-        // 跳数（#450）可选：默认不查（每扫描省一次 /route 调用）；勾选「显示货运架次」时才算。
+        // 跳数可选：默认不查（每扫描省一次 /route 调用）；勾选「显示货运架次」时才算。
         int jumps = request.ComputeJumps
             ? await GetRouteJumpsAsync(request.Source.SystemId, request.Target.SystemId, ct).ConfigureAwait(false)
             : 0;

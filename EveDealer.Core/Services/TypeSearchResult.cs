@@ -12,7 +12,7 @@ namespace EveDealer.Core.Services;
 /// <param name="PackagedVolume">打包体积（m³），用于货运价值预估</param>
 /// <param name="PortionSize">批量（portionSize）</param>
 /// <param name="Published">是否已发布</param>
-/// <param name="MarketGroupId">直属市场分组 ID（一键市场详情 #75 / 分组过滤 #402）</param>
+/// <param name="MarketGroupId">直属市场分组 ID（一键市场详情 / 分组过滤）</param>
 /// <param name="EnglishName">英文名（无则 null；下拉「中文名 [ID]」后附 EN 名，由搜索语言设置决定是否显示）</param>
 public sealed record TypeSearchResult(
     int TypeId,
