@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using EveDealer.App.Infrastructure;
 using EveDealer.Core;
+using EveDealer.Core.Esi.Auth;
 using EveDealer.Core.Esi.Models;
 using EveDealer.Core.Services;
 using EveDealer.Core.Util;
@@ -40,7 +41,7 @@ public sealed class AssetsViewModel : ModuleViewModel
     public AsyncRelayCommand LoadCommand { get; }
     public AsyncRelayCommand LoadOrdersCommand { get; }
 
-    public override string RequiredScope => "esi-assets.read_assets.v1";
+    public override string RequiredScope => EsiScopes.AssetsRead;
 
     /// <summary>左侧地点列表的选择；驱动右侧明细表。</summary>
     public AssetLocationGroup? SelectedLocation
@@ -127,7 +128,7 @@ public sealed class AssetsViewModel : ModuleViewModel
         OrdersText = "—";
     }
 
-    private async System.Threading.Tasks.Task LoadAsync()
+    private async Task LoadAsync()
     {
         if (!Context.IsLoggedIn)
         {
@@ -171,7 +172,7 @@ public sealed class AssetsViewModel : ModuleViewModel
         });
     }
 
-    private async System.Threading.Tasks.Task LoadOrdersAsync()
+    private async Task LoadOrdersAsync()
     {
         if (!Context.IsLoggedIn) return;
         await RunAsync("正在读取角色挂单…", async ct =>
@@ -195,21 +196,21 @@ public sealed class AssetsViewModel : ModuleViewModel
                 });
             // Sell value is price times remaining volume. For example, 100 ISK × 5 plus 50 ISK × 2
             // gives 600 ISK.
-            var sellValue = System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(orders, o => !o.IsBuyOrder), o => o.Price * o.VolumeRemain);
+            var sellValue = orders.Where(o => !o.IsBuyOrder).Sum(o => o.Price * o.VolumeRemain);
             // For buy orders the same sum is the ISK tied up in them.
-            var buyValue = System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(orders, o => o.IsBuyOrder), o => o.Price * o.VolumeRemain);
+            var buyValue = orders.Where(o => o.IsBuyOrder).Sum(o => o.Price * o.VolumeRemain);
             OrdersText = $"{orders.Count} 单（卖单挂值 {Fmt.Isk(sellValue)} ISK，买单占用 {Fmt.Isk(buyValue)} ISK）";
             Status = $"已载入 {orders.Count} 条挂单";
         });
     }
 
-    public override System.Threading.Tasks.Task ActivateAsync()
+    public override Task ActivateAsync()
     {
         if (!Context.IsLoggedIn)
             Summary = "需要角色登录才能读取资产。请到「设置」页完成 EVE SSO 授权（需要 esi-assets.read_assets.v1 权限）。";
         else if (!HasResult)
             Summary = "点击「读取资产」开始清点。默认对市值最高的一批物品取枢纽精确报价，其余用全局平均价。";
         // Activation only sets a prompt; no data is loaded until the user asks.
-        return System.Threading.Tasks.Task.CompletedTask;
+        return Task.CompletedTask;
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using EveDealer.App.Infrastructure;
 using EveDealer.Core;
 using EveDealer.Core.Config;
+using EveDealer.Core.Esi.Auth;
 using EveDealer.Core.Sde;
 using EveDealer.Core.Services;
 using EveDealer.Core.Util;
@@ -38,7 +39,7 @@ public sealed class LoyaltyViewModel : ModuleViewModel
     public AsyncRelayCommand ScanPortfolioCommand { get; }
     public AsyncRelayCommand ScanSuggestedCommand { get; }
 
-    public override string RequiredScope => "esi-characters.read_loyalty.v1";
+    public override string RequiredScope => EsiScopes.CharacterLoyalty;
 
     public string CorporationQuery
     {

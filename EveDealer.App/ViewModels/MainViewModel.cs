@@ -183,36 +183,20 @@ public sealed class MainViewModel : ObservableObject
     public string CharacterText => _context.CurrentCharacter is { } c ? $"{c.CharacterName}（{c.CharacterId}）" : "未登录";
     private string? _cardUser;
 
-    public string CardUserText
-    {
-        get
-        {
-            return !string.IsNullOrEmpty(_cardUser) ? _cardUser : "未登录";
-        }
-    }
+    public string CardUserText => !string.IsNullOrEmpty(_cardUser) ? _cardUser : "未登录";
 
     public void SetCardUser(string user)
     {
         _cardUser = user;
-        OnPropertyChanged("CardUserText");
+        OnPropertyChanged(nameof(CardUserText));
     }
 
     private RelayCommand? _switchAccountCommand;
 
     // 头部「切换账号」的执行委托，由外部订阅。
-    public event System.Action? SwitchAccountRequested;
+    public event Action? SwitchAccountRequested;
 
-    public RelayCommand SwitchAccountCommand
-    {
-        get
-        {
-            return _switchAccountCommand ?? (_switchAccountCommand = new RelayCommand(
-                delegate
-                {
-                    SwitchAccountRequested?.Invoke();
-                }));
-        }
-    }
+    public RelayCommand SwitchAccountCommand => _switchAccountCommand ??= new RelayCommand(() => SwitchAccountRequested?.Invoke());
 
     public string DataText => !_context.Sde.IsReady ? "静态数据未初始化" : $"静态数据 {_context.Sde.Data.Types.Count:N0} 物品";
     public string ErrorBudgetText => $"ESI 错误预算 {EsiStats.ErrorLimitRemain}";
@@ -381,7 +365,7 @@ public sealed class MainViewModel : ObservableObject
 
         _namesCts?.Dispose();
         _namesCts = new CancellationTokenSource();
-        var name = _namesCts.Token;
+        var token = _namesCts.Token;
         try
         {
             IsInitializing = true;
@@ -393,7 +377,7 @@ public sealed class MainViewModel : ObservableObject
             });
             ShowDataBanner = true;
             DataBannerText = "正在从 ESI 同步「" + _context.Profile.DisplayName + "」的中文物品名…";
-            var count = await _context.Catalog.SyncLocalizedNamesAsync(progress, name).ConfigureAwait(true);
+            var count = await _context.Catalog.SyncLocalizedNamesAsync(progress, token).ConfigureAwait(true);
             EveLog.Info($"{_context.Profile.DisplayName} 中文物品名同步完成，共 {count:N0} 条。");
             StatusMessage = $"已同步 {count:N0} 条物品名称，现在可以用中文搜索物品了。";
             SettingsVm.RefreshStatus();
@@ -719,12 +703,9 @@ public sealed class MainViewModel : ObservableObject
     private static string FormatBytes(long bytes)
     {
         const double kb = 1024, mb = 1024 * 1024;
-        string k = $"{bytes / 1024d / 1024d:0.00} MB";
-        string n = $"{bytes / 1024d:0.0} KB";
-        string f = $"{bytes} 字节";
-        if (bytes >= mb) return k;
-        if (bytes >= kb) return n;
-        return f;
+        if (bytes >= mb) return $"{bytes / 1024d / 1024d:0.00} MB";
+        if (bytes >= kb) return $"{bytes / 1024d:0.0} KB";
+        return $"{bytes} 字节";
     }
 
     // 非阻塞提示：状态栏的字太小且离按钮远，短暂出现在底部的浮层更容易被看见，几秒后自动消失
